@@ -188,9 +188,8 @@ namespace ConvertUtils
         }
 
         /// <summary>
-        /// Only server connections are closed here. For a local-file BackType, the else branch
-        /// calls Close on BO_OleDBDatabase, which is null in that mode, so sMsg gets the exception
-        /// text and the method returns false.
+        /// Only server connections are closed here. A local-file BackType has none to close, and
+        /// the method returns true.
         /// </summary>
         public static bool BO_Disconnect(out string sMsg)
         {
@@ -201,7 +200,7 @@ namespace ConvertUtils
                 {
                     BO_OdbcDatabase.Close();
                 }
-                else
+                else if (BackType != "" && BackType != "0" && BackType != "1")
                 {
                     BO_OleDBDatabase.Close();
                 }
@@ -280,8 +279,7 @@ namespace ConvertUtils
 
         /// <summary>
         /// Returns null on failure, with the error in sMsg. On success it returns a filled table,
-        /// which may have no rows. In local-file mode, the result of ExecuteQuery is not checked,
-        /// so a failed query comes back as an empty table and sMsg stays empty.
+        /// which may have no rows.
         /// </summary>
         public static DataTable BO_RunQryWithResult(cSQLiteDrvDatabase BO_Database, string sSQL, out string sMsg)
         {
@@ -291,7 +289,10 @@ namespace ConvertUtils
             {
                 if (BackType == "" || BackType == "0" || BackType == "1")
                 {
-                    BO_Database.ExecuteQuery(sSQL, ref table);
+                    if (!BO_Database.ExecuteQuery(sSQL, ref table))
+                    {
+                        throw new Exception(BO_Database.GetErrorMsg());
+                    }
                 }
                 else if (BackType == "2")
                 {
