@@ -157,26 +157,26 @@ namespace ConvertUtils
                     // the ODBC string, so the DSN has to choose the database.
                     BO_OdbcDatabase = new OdbcConnection("Dsn=" + BackServer + "; Uid=" + BackUser + ";Pwd=" + BackPass + ";");
                     BO_OdbcDatabase.Open();
-                    // BO_Connected is set before the SQLite file is opened. If that open fails,
-                    // the server connection stays open and the flag stays true, even though the
-                    // method returns false.
-                    BO_Connected = true;
                     // Server back offices still open the local SQLite file, through SQLiteDB
-                    // rather than through the BO_Database parameter.
+                    // rather than through the BO_Database parameter. If that open fails, the
+                    // server connection is closed and BO_Connected is not set.
                     if (!SQLiteDB.OpenDatabase(sBODBPath, 2))
                     {
+                        BO_OdbcDatabase.Close();
                         throw new Exception("Erro a ler a base de dados SQLite do backoffice");
                     }
+                    BO_Connected = true;
                 }
                 else
                 {
                     BO_OleDBDatabase = new OleDbConnection("Provider=SQLOLEDB; Data Source = " + BackServer + "; Initial Catalog=" + BackDatabase + "; User Id=" + BackUser + ";Password=" + BackPass + ";");
                     BO_OleDBDatabase.Open();
-                    BO_Connected = true;
                     if (!SQLiteDB.OpenDatabase(sBODBPath, 2))
                     {
+                        BO_OleDBDatabase.Close();
                         throw new Exception("Erro a ler a base de dados SQLite do backoffice");
                     }
+                    BO_Connected = true;
                 }
                 return true;
             }
