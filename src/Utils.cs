@@ -472,8 +472,8 @@ namespace ConvertUtils
                 BackDatabase = cIniFile.sysIniReadValue(IniPath + @"\MSSBO.INI", "Config", "ODBC_DB_Name");
                 BackUser = cIniFile.sysIniReadValue(IniPath + @"\MSSBO.INI", "Config", "ODBC_User");
                 BackPass = cIniFile.sysIniReadValue(IniPath + @"\MSSBO.INI", "Config", "ODBC_Pass");
-                // An empty password is kept as it is. Decoding is skipped for it.
-                if (BackPass != "")
+                // An empty or missing password is kept as it is. Decoding is skipped for it.
+                if (!string.IsNullOrEmpty(BackPass))
                 {
                     BackPass = fnSimplePassEncode(BackPass);
                 }

@@ -43,8 +43,8 @@ namespace ConvertUtils.Tests
 
         private void pConnectLocal()
         {
-            // ODBC_Pass must be there: a missing one can't be decoded.
-            pWriteIni("DB_Type=1\nODBC_Pass=");
+            // A local back office needs no ODBC keys.
+            pWriteIni("DB_Type=1");
             pEmptyFile("MSS_DataBase.sdf");
             string sMsg;
             Assert.True(Utils.pConnectAndLoadConfigurations(Utils.BO_Database, Utils.Drv_Database, out sMsg), sMsg);
