@@ -252,8 +252,8 @@ namespace ConvertUtils
                     {
                         command.Transaction = BO_OdbcTransaction;
                     }
-                    // 0x708 is 1800 seconds, or 30 minutes. The server branches all use it.
-                    command.CommandTimeout = 0x708;
+                    // 1800 seconds is 30 minutes. The server branches all use it.
+                    command.CommandTimeout = 1800;
                     command.CommandText = sSQL;
                     command.ExecuteNonQuery();
                 }
@@ -265,7 +265,7 @@ namespace ConvertUtils
                         command2.Transaction = BO_OleDBTransaction;
                     }
                     command2.CommandText = sSQL;
-                    command2.CommandTimeout = 0x708;
+                    command2.CommandTimeout = 1800;
                     command2.ExecuteNonQuery();
                 }
                 return true;
@@ -298,7 +298,7 @@ namespace ConvertUtils
                 {
                     OdbcCommand command = BO_OdbcDatabase.CreateCommand();
                     command.CommandText = sSQL;
-                    command.CommandTimeout = 0x708;
+                    command.CommandTimeout = 1800;
                     if (BO_OdbcTransaction != null)
                     {
                         command.Transaction = BO_OdbcTransaction;
@@ -313,7 +313,7 @@ namespace ConvertUtils
                 {
                     OleDbCommand command2 = BO_OleDBDatabase.CreateCommand();
                     command2.CommandText = sSQL;
-                    command2.CommandTimeout = 0x708;
+                    command2.CommandTimeout = 1800;
                     if (BO_OleDBTransaction != null)
                     {
                         command2.Transaction = BO_OleDBTransaction;
