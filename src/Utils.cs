@@ -484,7 +484,7 @@ namespace ConvertUtils
                 // The driver database is opened only for ConvertType 1, which matches
                 // enumConvertType.ConvertDriver. The back office connection is always attempted
                 // first, and a failure there stops before the driver is opened.
-                if ((cConversions.sysStringToInt(ConvertType) == 1) && !Drv_Connect(DRV_Database))
+                if ((cConversions.sysStringToInt(ConvertType) == (int)enumConvertType.ConvertDriver) && !Drv_Connect(DRV_Database))
                 {
                     throw new Exception("Erro a ligar à base de dados do driver");
                 }
