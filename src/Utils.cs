@@ -345,7 +345,7 @@ namespace ConvertUtils
                 // The null check is needed because BackType is compared with == here. In
                 // BO_Connect and the query methods, null fails the local-file test and is routed
                 // to OLE DB.
-                if ((((BackType == "0") || (BackType == "")) || (BackType == null)) || (BackType == "1"))
+                if (BackType == "0" || BackType == "" || BackType == null || BackType == "1")
                 {
                     BO_Database.BeginTransaction();
                 }
@@ -371,7 +371,7 @@ namespace ConvertUtils
             sMsg = "";
             try
             {
-                if ((((BackType == "0") || (BackType == "")) || (BackType == null)) || (BackType == "1"))
+                if (BackType == "0" || BackType == "" || BackType == null || BackType == "1")
                 {
                     BO_Database.CommitTransaction();
                 }
@@ -401,7 +401,7 @@ namespace ConvertUtils
             sMsg = "";
             try
             {
-                if ((((BackType == "0") || (BackType == "")) || (BackType == null)) || (BackType == "1"))
+                if (BackType == "0" || BackType == "" || BackType == null || BackType == "1")
                 {
                     BO_Database.RollbackTransaction();
                 }
