@@ -259,14 +259,14 @@ namespace ConvertUtils
                 }
                 else
                 {
-                    OleDbCommand command2 = BO_OleDBDatabase.CreateCommand();
+                    OleDbCommand command = BO_OleDBDatabase.CreateCommand();
                     if (BO_OleDBTransaction != null)
                     {
-                        command2.Transaction = BO_OleDBTransaction;
+                        command.Transaction = BO_OleDBTransaction;
                     }
-                    command2.CommandText = sSQL;
-                    command2.CommandTimeout = 1800;
-                    command2.ExecuteNonQuery();
+                    command.CommandText = sSQL;
+                    command.CommandTimeout = 1800;
+                    command.ExecuteNonQuery();
                 }
                 return true;
             }
@@ -311,18 +311,18 @@ namespace ConvertUtils
                 }
                 else
                 {
-                    OleDbCommand command2 = BO_OleDBDatabase.CreateCommand();
-                    command2.CommandText = sSQL;
-                    command2.CommandTimeout = 1800;
+                    OleDbCommand command = BO_OleDBDatabase.CreateCommand();
+                    command.CommandText = sSQL;
+                    command.CommandTimeout = 1800;
                     if (BO_OleDBTransaction != null)
                     {
-                        command2.Transaction = BO_OleDBTransaction;
+                        command.Transaction = BO_OleDBTransaction;
                     }
-                    OleDbDataReader reader2 = command2.ExecuteReader();
-                    table.Load(reader2);
-                    reader2.Close();
-                    command2.Dispose();
-                    command2 = null;
+                    OleDbDataReader reader = command.ExecuteReader();
+                    table.Load(reader);
+                    reader.Close();
+                    command.Dispose();
+                    command = null;
                 }
                 return table;
             }
@@ -514,10 +514,10 @@ namespace ConvertUtils
             }
             else
             {
-                using (StreamWriter w2 = File.AppendText(sFilePath))
+                using (StreamWriter w = File.AppendText(sFilePath))
                 {
-                    w2.WriteLine(sError);
-                    w2.Close();
+                    w.WriteLine(sError);
+                    w.Close();
                 }
             }
         }
